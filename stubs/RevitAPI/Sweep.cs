@@ -29,8 +29,9 @@ namespace Autodesk.Revit.DB {
         internal Sweep(Curve path, XYZ up, List<List<double[]>> profile) {
             this.path = path; this.up = up;
             List<List<double[]>> full = profile.Select(loop => loop.Select(p => new[] { p[0], p[1], p.Length > 2 ? p[2] : 0 }).ToList()).ToList();
-            double largest = full.Max(loop => Math.Abs(Moments(loop)[0]));
-            loops = full.Select(loop => (Math.Abs(Moments(loop)[0]) == largest) == (Moments(loop)[0] > 0) ? loop : Reverse(loop)).ToList();
+            List<double> areas = full.Select(loop => Moments(loop)[0]).ToList();
+            double largest = areas.Max(a => Math.Abs(a));
+            loops = full.Select((loop, i) => (Math.Abs(areas[i]) == largest) == (areas[i] > 0) ? loop : Reverse(loop)).ToList();
         }
 
         static List<double[]> Reverse(List<double[]> loop) {
@@ -86,7 +87,8 @@ namespace Autodesk.Revit.DB {
 
         internal Solid Build() {
             Solid solid = new Solid { Sweep = this };
-            double area = loops.Sum(loop => Moments(loop)[0]), moment = loops.Sum(loop => Moments(loop)[1]);
+            List<double[]> moments = loops.Select(Moments).ToList();
+            double area = moments.Sum(m => m[0]), moment = moments.Sum(m => m[1]);
             solid.faces.Items.Add(Cap(path.Start, false, area));
             solid.faces.Items.Add(Cap(path.End, true, area));
             Arc arc = path as Arc;
@@ -96,13 +98,9 @@ namespace Autodesk.Revit.DB {
                 for (int i = 0; i < loop.Count; i++) {
                     double[] p = loop[i], q = loop[(i + 1) % loop.Count];
                     List<double[]> points = Points(p, q); points.Add(q);
-                    double length = 0, centre = 0;
-                    for (int k = 1; k < points.Count; k++) {
-                        double piece = Math.Sqrt(Math.Pow(points[k][0] - points[k - 1][0], 2) + Math.Pow(points[k][1] - points[k - 1][1], 2));
-                        length += piece; centre += piece * (points[k][0] + points[k - 1][0]) / 2;
-                    }
+                    // The edge's length, and its length times the u of its centroid.
+                    double length = Math.Sqrt(Math.Pow(q[0] - p[0], 2) + Math.Pow(q[1] - p[1], 2)), centre = length * (p[0] + q[0]) / 2;
                     if (p[2] != 0) {
-                        // Exact length and centroid of the arc in place of the chords'.
                         double[] c; double r, sweep;
                         ArcOf(p, q, out c, out r, out sweep);
                         double[] mid = Rotate(p, c, sweep / 2);
