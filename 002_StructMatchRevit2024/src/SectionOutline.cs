@@ -44,7 +44,7 @@ namespace StructMatch.Revit2024 {
             int along = width >= height ? 0 : 1;
             if (boundaries.Count == 2) {
                 orientation = along;
-                return Box(polygons[outer], polygons[1 - outer], out reason);
+                return Box(polygons[outer], polygons[1 - outer], width, height, out reason);
             }
             reason = null;
             // Rows stacked along y give a depth along y; rows stacked along x, a depth along x.
@@ -118,14 +118,13 @@ namespace StructMatch.Revit2024 {
         }
 
         /// <summary>A rectangle with one concentric rectangular hole and four equal walls.</summary>
-        private static object[] Box(List<double[]> outer, List<double[]> inner, out string reason) {
+        private static object[] Box(List<double[]> outer, List<double[]> inner, double width, double height, out string reason) {
             if (outer.Count != 4 || inner.Count != 4) { reason = "extra hole: only a rectangular tube may have an inner loop"; return null; }
             double[] walls = {
                 inner.Min(p => p[0]) - outer.Min(p => p[0]), outer.Max(p => p[0]) - inner.Max(p => p[0]),
                 inner.Min(p => p[1]) - outer.Min(p => p[1]), outer.Max(p => p[1]) - inner.Max(p => p[1])
             };
             if (walls.Max() - walls.Min() > Tolerance || walls.Min() <= 0.0) { reason = "unequal walls: the hole is not concentric with equal walls"; return null; }
-            double width = outer.Max(p => p[0]) - outer.Min(p => p[0]), height = outer.Max(p => p[1]) - outer.Min(p => p[1]);
             reason = "recognized BOX outline";
             return new object[] { "BOX", Math.Max(width, height), Math.Min(width, height), walls[0] };
         }
