@@ -559,7 +559,7 @@ namespace StructMatch.Revit2024
                 // If no SECTION_ warning was written, one summary reason is added. It tells a
                 // failed slice or section apart from an earlier prerequisite failure.
                 if (!warnings.Any(w => w.StartsWith("SECTION_", StringComparison.Ordinal)))
-                    warnings.Add(warnings.Any(w => w.StartsWith("CURVE_SLICE", StringComparison.Ordinal) || w.StartsWith("CURVE_SECTION", StringComparison.Ordinal)) ?
+                    warnings.Add(warnings.Any(w => w.StartsWith("CURVE_REJECTED: InvalidOperationException: CURVE_SLICE", StringComparison.Ordinal) || w.StartsWith("CURVE_REJECTED: InvalidOperationException: CURVE_SECTION", StringComparison.Ordinal)) ?
                         "SECTION_UNRESOLVED: internal cross-section extraction/validation failed; see curve diagnostics" :
                         "SECTION_NOT_RUN: physical-centre axis prerequisites failed; see preceding reason");
             }

@@ -47,7 +47,8 @@ namespace StructMatch.Tests {
             // The profile's centroid lies half a foot toward the centre and a foot below the arc.
             string offset = "[[[0,-2],[1,-2],[1,0],[0,0]]]";
             Dictionary<string, Dictionary<string, object>> rows = Models.Rows(new Exporter().Export(Models.Open(
-                Models.CurvedBeam("curved", offset, 1.2), Models.CurvedBeam("closed", offset, double.Parse(ClosedArc)))));
+                Models.CurvedBeam("curved", offset, 1.2), Models.CurvedBeam("closed", offset, double.Parse(ClosedArc)),
+                Models.CurvedBeam("slanted", "[[[-0.5,-2],[0.5,-2],[0.3,0],[-0.3,0]]]", 1.2))));
             Dictionary<string, object> curved = rows["curved"], axis = (Dictionary<string, object>)curved["axis"];
             Assert.True((bool)curved["comparable"]);
             Assert.Equal("physical_center", axis["role"]);
@@ -63,6 +64,9 @@ namespace StructMatch.Tests {
             Assert.Contains(Models.Warnings(curved), w => w.StartsWith("CURVE_ACCEPTED"));
             Assert.False((bool)rows["closed"]["comparable"]);
             Assert.Contains("CURVE_REJECTED: InvalidOperationException: CURVE_UNSUPPORTED: closed or nearly closed reference curve", Models.Warnings(rows["closed"]));
+            // A failed cut or section is told apart from a curve that never got as far as cutting.
+            Assert.Contains(Models.Warnings(rows["closed"]), w => w.StartsWith("SECTION_NOT_RUN"));
+            Assert.Contains(Models.Warnings(rows["slanted"]), w => w.StartsWith("SECTION_UNRESOLVED"));
         }
 
         [Fact]
