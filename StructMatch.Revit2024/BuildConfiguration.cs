@@ -1,10 +1,3 @@
-using System.Security.Cryptography;
-using Autodesk.Revit.Attributes;
-using Autodesk.Revit.DB;
-using Autodesk.Revit.DB.Structure;
-using Autodesk.Revit.UI;
-using Autodesk.Revit.UI.Selection;
-
 namespace StructMatch.Revit2024 {
     internal static class BuildConfiguration {
         public const string RevitYear = "2023";

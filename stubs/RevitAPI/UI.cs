@@ -34,8 +34,3 @@ namespace Autodesk.Revit.UI {
         }
     }
 }
-
-namespace Autodesk.Revit.UI.Selection {
-    /// <summary>The add-in names this namespace only.</summary>
-    public class Selection { }
-}
