@@ -5,20 +5,20 @@ namespace StructMatch.Revit2024 {
     internal static class CurveAxisMath {
         public static double[] IntegrateBoundary(
             Func<double, double[]> evaluate, int steps) {
-            double z = 0.0, y = 0.0, yy = 0.0;
+            double area = 0.0, x = 0.0, y = 0.0;
             for (int i = 0; i <= steps; i++) {
                 double[] sample = evaluate(i / (double)steps);
                 // Simpson weights 1,4,2,...,4,1 over 3*steps; steps must be even or the last panel
                 // is weighted wrong.
                 double w = (i == 0 || i == steps ? 1.0 :
                     (i % 2 == 0 ? 2.0 : 4.0)) / (3.0 * steps);
-                // Sample holds y, z, dy, dz; this accumulates twice the enclosed area via Green's
+                // Sample holds x, y, dx, dy; this accumulates twice the enclosed area via Green's
                 // theorem.
-                z += w * (sample[0] * sample[3] - sample[1] * sample[2]);
-                y += w * sample[0] * sample[0] * sample[3];
-                yy -= w * sample[1] * sample[1] * sample[2];
+                area += w * (sample[0] * sample[3] - sample[1] * sample[2]);
+                x += w * sample[0] * sample[0] * sample[3];
+                y -= w * sample[1] * sample[1] * sample[2];
             }
-            return new double[] { z, y, yy };
+            return new double[] { area, x, y };
         }
         public static List<double[]> SampleDesignArc(double[] center, double[] x,
             double[] y, double radius, double sweep, int segments) {

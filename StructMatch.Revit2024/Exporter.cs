@@ -37,7 +37,7 @@ namespace StructMatch.Revit2024
             return faces;
         }
 
-        private static void ArcCheck(bool condition, string reason)
+        private static void CurveCheck(bool condition, string reason)
         {
             if (!condition)
                 throw new InvalidOperationException(reason);
@@ -61,15 +61,15 @@ namespace StructMatch.Revit2024
             foreach (int sampleCount in new[] { 64, 128, 256 })
             {
                 double area = 0.0;
-                double moment = 0.0;
-                double area2Sum = 0.0;
+                double momentX = 0.0;
+                double momentY = 0.0;
                 foreach (EdgeArray loop in face.EdgeLoops)
                 {
                     double[] integral;
                     foreach (Edge edge in loop)
                     {
                         Curve curve = edge.AsCurveFollowingFace(face);
-                        ArcCheck(curve is Line || curve is Arc, "CURVE_CENTROID: unsupported boundary curve");
+                        CurveCheck(curve is Line || curve is Arc, "CURVE_CENTROID: unsupported boundary curve");
                         // Two samples are enough for a line because its integrand is exact at the
                         // endpoints; arcs need the full sample count.
                         int required = curve is Line ? 2 : sampleCount;
@@ -86,20 +86,20 @@ namespace StructMatch.Revit2024
                             return new[] { local.DotProduct(axisX), local.DotProduct(axisY), tangential.DotProduct(axisX), tangential.DotProduct(axisY) };
                         }, required);
                         area += integral[0];
-                        moment += integral[1];
-                        area2Sum += integral[2];
+                        momentX += integral[1];
+                        momentY += integral[2];
                     }
                 }
                 // A near-zero area would make the centroid divide by zero, so a degenerate face is
                 // rejected here.
-                ArcCheck(Math.Abs(area) > 1e-12, "CURVE_CENTROID: degenerate face");
-                XYZ current = origin + axisX * (moment / area) + axisY * (area2Sum / area);
+                CurveCheck(Math.Abs(area) > 1e-12, "CURVE_CENTROID: degenerate face");
+                XYZ current = origin + axisX * (momentX / area) + axisY * (momentY / area);
                 // Half the absolute boundary integral should equal the face area. If it does not,
                 // loops are missing or wrongly oriented.
-                double secondArea = Math.Abs(area) / 2.0;
+                double enclosedArea = Math.Abs(area) / 2.0;
                 // The allowed gap is relative, 1e-6 of the face area; for a 0.01 ft² face that is
                 // 1e-8 ft².
-                bool closed = Math.Abs(secondArea - face.Area) <= face.Area * 1e-6;
+                bool closed = Math.Abs(enclosedArea - face.Area) <= face.Area * 1e-6;
                 if (previous != null && current.DistanceTo(previous) * FeetToMetres < 1e-6 && closed)
                     return current;
                 previous = current;
@@ -140,22 +140,22 @@ namespace StructMatch.Revit2024
             {
                 using (Plane plane = Plane.CreateByNormalAndOrigin(tangent, point))
                     cut = BooleanOperationsUtils.CutWithHalfSpace(solid, plane);
-                ArcCheck(cut != null, "CURVE_SLICE: empty cut; t=" + parameter);
+                CurveCheck(cut != null, "CURVE_SLICE: empty cut; t=" + parameter);
                 List<PlanarFace> candidates = FacesOnPlane(cut, point, tangent);
                 // Exactly one face on the plane must survive the cut, because zero or several
                 // faces there make the section unreadable at this parameter.
-                ArcCheck(candidates.Count == 1, "CURVE_SLICE: ambiguous/missing section; count=" + candidates.Count + "; t=" + parameter);
+                CurveCheck(candidates.Count == 1, "CURVE_SLICE: ambiguous/missing section; count=" + candidates.Count + "; t=" + parameter);
                 XYZ major;
                 string evidence;
                 object[] signature = FaceSection(candidates[0], tangent, out major, out evidence);
-                ArcCheck(signature != null, "CURVE_SECTION: t=" + parameter + "; " + evidence);
+                CurveCheck(signature != null, "CURVE_SECTION: t=" + parameter + "; " + evidence);
                 if (resolve)
                 {
                     // The single slice face is passed twice because ResolveSection expects two end
                     // faces, so both ends agree and the slice is checked against itself.
                     signature = ResolveSection(instance, new List<PlanarFace> { candidates[0], candidates[0] },
                         tangent, trace, out major, out source);
-                    ArcCheck(signature != null, "CURVE_SECTION: all profile sources rejected");
+                    CurveCheck(signature != null, "CURVE_SECTION: all profile sources rejected");
                     // The first slice is an internal cut, not a true end face, so the geometry
                     // source is renamed to say so.
                     if (source == "revit_original_end_face")
@@ -193,7 +193,7 @@ namespace StructMatch.Revit2024
             {
                 // A closed or nearly closed curve has no distinct ends, which the length-fraction
                 // sampling and end-range policy rely on. The ends must be more than 0.1 mm apart.
-                ArcCheck(curve.GetEndPoint(0).DistanceTo(curve.GetEndPoint(1)) * FeetToMetres > 1e-4,
+                CurveCheck(curve.GetEndPoint(0).DistanceTo(curve.GetEndPoint(1)) * FeetToMetres > 1e-4,
                     "CURVE_UNSUPPORTED: closed or nearly closed reference curve");
                 Func<double, double[]> point = delegate(double t)
                 {
@@ -206,7 +206,7 @@ namespace StructMatch.Revit2024
                 // The arc-length table is built with a 25 µm tolerance and later checked against a
                 // finer 6.25 µm table.
                 List<GeneralCurveMath.Node> frames = GeneralCurveMath.Sample(point, tangent, 25e-6);
-                ArcCheck(frames.Last().S > 1e-4, "CURVE_LENGTH: degenerate reference");
+                CurveCheck(frames.Last().S > 1e-4, "CURVE_LENGTH: degenerate reference");
                 using (GeometryElement geometry = instance.GetOriginalGeometry(options))
                     ReadGeometry(geometry, instance.GetTransform(), null, solids);
                 Solid solid = CombineOriginalSolids(solids, trace);
@@ -234,7 +234,7 @@ namespace StructMatch.Revit2024
                 CurveSection first = sections[0];
                 object[] sig = first.Signature;
                 string kind = (string)sig[0];
-                ArcCheck(kind == "RECT" || kind == "BOX" || kind == "I" || kind == "CIRCLE" || kind == "PIPE" ||
+                CurveCheck(kind == "RECT" || kind == "BOX" || kind == "I" || kind == "CIRCLE" || kind == "PIPE" ||
                     kind == "T" || kind == "C" || kind == "L", "CURVE_SECTION: unsupported profile family");
                 row["profile_sig"] = sig;
                 row["profile_source"] = profileSource;
@@ -261,10 +261,10 @@ namespace StructMatch.Revit2024
                     double t = section.Parameter;
                     GeneralCurveMath.Node frame = GeneralCurveMath.Frame(frames, t, point, tangent);
                     double residual = GeneralCurveMath.Norm(GeneralCurveMath.Sub(Metres(section.Centroid), corrected(t)));
-                    ArcCheck(residual < 5e-4, "CURVE_CENTROIDS: residual exceeds 0.5 mm; t=" + t);
+                    CurveCheck(residual < 5e-4, "CURVE_CENTROIDS: residual exceeds 0.5 mm; t=" + t);
                     // Every slice must match the first signature and stay within 0.5% of its area,
                     // so a tapered or changing member is rejected.
-                    ArcCheck(SameSection(sig, section.Signature) && Math.Abs(section.Area - first.Area) < first.Area * .005,
+                    CurveCheck(SameSection(sig, section.Signature) && Math.Abs(section.Area - first.Area) < first.Area * .005,
                         "CURVE_SECTION: nonconstant profile/area; t=" + t);
                     if (first.Direction != null && section.Direction != null)
                     {
@@ -276,7 +276,7 @@ namespace StructMatch.Revit2024
                         // A square RECT or BOX has no preferred axis, so a 90° turn, where the dot
                         // is near 0, is also accepted.
                         bool squareSource = (kind == "RECT" || kind == "BOX") && Math.Abs(Convert.ToDouble(sig[1]) - Convert.ToDouble(sig[2])) < 1e-7;
-                        ArcCheck(dot > .999999 || (squareSource && dot < 1e-6), "CURVE_TWIST: rotation inconsistent with transported frame; t=" + t);
+                        CurveCheck(dot > .999999 || (squareSource && dot < 1e-6), "CURVE_TWIST: rotation inconsistent with transported frame; t=" + t);
                     }
                     trace.Add("CURVE_CENTROID_RESIDUAL: t=" + t + "; metres=" + residual + "; recut=" + recut);
                 };
@@ -286,14 +286,14 @@ namespace StructMatch.Revit2024
                 List<GeneralCurveMath.Node> reference = GeneralCurveMath.Sample(point, tangent, 6.25e-6);
                 // The two arc-length tables must agree within 0.1 mm, or within 1e-6 of the length
                 // when that is larger, before either is trusted.
-                ArcCheck(Math.Abs(frames.Last().S - reference.Last().S) < Math.Max(1e-4, reference.Last().S * 1e-6),
+                CurveCheck(Math.Abs(frames.Last().S - reference.Last().S) < Math.Max(1e-4, reference.Last().S * 1e-6),
                     "CURVE_LENGTH: reference arc-length table did not converge");
                 foreach (GeneralCurveMath.Node node in physical)
-                    ArcCheck(GeneralCurveMath.Norm(GeneralCurveMath.Sub(GeneralCurveMath.Offset(
+                    CurveCheck(GeneralCurveMath.Norm(GeneralCurveMath.Sub(GeneralCurveMath.Offset(
                         GeneralCurveMath.Frame(reference, node.T, point, tangent), offsetX, offsetY), node.P)) < 5e-5,
                         "CURVE_FRAME: transported offset did not converge within 0.05 mm");
                 foreach (GeneralCurveMath.Node node in physical)
-                    ArcCheck(GeneralCurveMath.Dot(node.V, GeneralCurveMath.Unit(tangent(node.T))) > Math.Cos(Math.PI / 180.0),
+                    CurveCheck(GeneralCurveMath.Dot(node.V, GeneralCurveMath.Unit(tangent(node.T))) > Math.Cos(Math.PI / 180.0),
                         "CURVE_OFFSET: corrected tangent differs by more than 1 degree or reverses");
                 SortedSet<double> verificationSet = new SortedSet<double>(sections.Select(v => v.Parameter));
                 double rotation = 0.0;
@@ -312,7 +312,7 @@ namespace StructMatch.Revit2024
                 }
                 // A curve that turns a lot could otherwise need hundreds of boolean cuts, so the
                 // count is capped at 128.
-                ArcCheck(verificationSet.Count <= 128, "CURVE_VERIFY_LIMIT: requires more than 128 internal sections");
+                CurveCheck(verificationSet.Count <= 128, "CURVE_VERIFY_LIMIT: requires more than 128 internal sections");
                 foreach (double t in verificationSet)
                 {
                     string source;
