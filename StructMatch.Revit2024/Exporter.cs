@@ -65,7 +65,6 @@ namespace StructMatch.Revit2024
                 double momentY = 0.0;
                 foreach (EdgeArray loop in face.EdgeLoops)
                 {
-                    double[] integral;
                     foreach (Edge edge in loop)
                     {
                         Curve curve = edge.AsCurveFollowingFace(face);
@@ -73,7 +72,7 @@ namespace StructMatch.Revit2024
                         // Two samples are enough for a line because its integrand is exact at the
                         // endpoints; arcs need the full sample count.
                         int required = curve is Line ? 2 : sampleCount;
-                        integral = CurveAxisMath.IntegrateBoundary(delegate(double t)
+                        double[] integral = CurveAxisMath.IntegrateBoundary(delegate(double t)
                         {
                             // An unbounded curve, here a full circle, is read with t scaled to
                             // 0..2π, while a bounded curve is read with its normalized parameter.
@@ -718,8 +717,7 @@ namespace StructMatch.Revit2024
             double volumeError = Math.Abs(endArea - volumeArea) / Math.Max(endArea, volumeArea);
             double areaAllowance = AreaTolerance.Allowance(endArea, endArea2);
             double volumeAllowance = AreaTolerance.Allowance(endArea, volumeArea);
-            bool exactPrismatic = AreaTolerance.Accept(endArea, endArea2) && AreaTolerance.Accept(endArea, volumeArea);
-            bool passExact = exactPrismatic;
+            bool passExact = AreaTolerance.Accept(endArea, endArea2) && AreaTolerance.Accept(endArea, volumeArea);
             // A relaxed pass is one the tolerance helper accepts even though the error is above
             // the 0.5% baseline; it is still passed on as a warning.
             bool relaxed = passExact && (areaError > .005 || volumeError > .005);
