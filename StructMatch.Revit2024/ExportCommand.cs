@@ -22,7 +22,7 @@ namespace StructMatch.Revit2024 {
                 message = "Open a Revit project before exporting."; return Result.Failed;
             }
             string version = commandData.Application.Application.VersionNumber;
-            if (version != "2023") { message = "This build supports Revit 2023 only."; return Result.Failed; }
+            if (version != BuildConfiguration.RevitYear) { message = "This build supports Revit " + BuildConfiguration.RevitYear + " only."; return Result.Failed; }
             bool developmentDiagnostics = BuildConfiguration.EnableDevelopmentDiagnostics;
             using(var dialog=new SaveFileDialog()){
                 dialog.Filter="StructMatch Revit package (*.smrevit)|*.smrevit"; dialog.DefaultExt="smrevit"; dialog.FileName="StructMatch.smrevit";
@@ -56,7 +56,7 @@ namespace StructMatch.Revit2024 {
                     // instead.
                     if(File.Exists(dialog.FileName)) File.Replace(temporary,dialog.FileName,null); else File.Move(temporary,dialog.FileName);
                     string reportFile = dialog.FileName + ".report.txt";
-                    TaskDialog.Show("StructMatch 2023", "Export complete.\nComparable members: "+exporter.Comparable+
+                    TaskDialog.Show("StructMatch " + BuildConfiguration.RevitYear, "Export complete.\nComparable members: "+exporter.Comparable+
                         "\nDisplay-only members: "+exporter.DisplayOnly+"\nFailed members: "+exporter.Failed+
                         "\n\n"+dialog.FileName+"\n\nUpload two IFC / .smrevit files to the updated StructMatch website."+
                         (developmentDiagnostics ? "\nDetails: "+reportFile+"\nGeometry diagnostics: "+archiveFile : ""));

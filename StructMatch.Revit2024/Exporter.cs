@@ -487,7 +487,7 @@ namespace StructMatch.Revit2024
 
         public object Export(Document doc)
         {
-            Report.Add("StructMatch Revit 2023 multiversion-v13-release-20261019. All structural family instances in the active document, including phases/design options; no linked documents.");
+            Report.Add("StructMatch Revit " + BuildConfiguration.RevitYear + " " + BuildConfiguration.Revision + ". All structural family instances in the active document, including phases/design options; no linked documents.");
             Report.Add("Coordinates: Revit internal, metres, Z up. Display: current physical geometry. Axis: original solid section centre.");
             List<object> members = new List<object>();
             List<BuiltInCategory> categories = new List<BuiltInCategory>

@@ -15,7 +15,7 @@ static class BuildConfiguration
 {
     public const string RevitYear="2026", Revision="multiversion-v13-release-20261019";
     public static readonly bool EnableDevelopmentDiagnostics;
-    public static string ExporterVersion=>"2026-multiversion-v13-release-20261019";
+    public static string ExporterVersion=>$"{RevitYear}-{Revision}";
 }
 static class CurveAxisMath
 {
