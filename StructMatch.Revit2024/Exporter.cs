@@ -246,7 +246,7 @@ namespace StructMatch.Revit2024
                 {
                     return GeneralCurveMath.Offset(GeneralCurveMath.Frame(frames, t, point, tangent), offsetX, offsetY);
                 };
-                Func<double, double[]> tangentFunction = delegate(double t)
+                Func<double, double[]> correctedTangent = delegate(double t)
                 {
                     return GeneralCurveMath.Derivative(corrected, t);
                 };
@@ -281,7 +281,7 @@ namespace StructMatch.Revit2024
                 };
                 foreach (CurveSection section in sections) validateSection(section, false);
                 trace.Add("CURVE_AXIS_FIT: parallel_transport; offset_x_m=" + offsetX + "; offset_y_m=" + offsetY);
-                List<GeneralCurveMath.Node> physical = GeneralCurveMath.Sample(corrected, tangentFunction, 50e-6);
+                List<GeneralCurveMath.Node> physical = GeneralCurveMath.Sample(corrected, correctedTangent, 50e-6);
                 List<GeneralCurveMath.Node> reference = GeneralCurveMath.Sample(point, tangent, 6.25e-6);
                 // The two arc-length tables must agree within 0.1 mm, or within 1e-6 of the length
                 // when that is larger, before either is trusted.
@@ -318,7 +318,7 @@ namespace StructMatch.Revit2024
                     // Verification cuts are taken on the corrected centreline and tangent, not on
                     // the reference curve.
                     CurveSection section = ReadGeneralSlice(instance, solid, Xyz(corrected(t)) / FeetToMetres,
-                        Xyz(tangentFunction(t)), t, trace, false, out source);
+                        Xyz(correctedTangent(t)), t, trace, false, out source);
                     validateSection(section, true);
                 }
                 GeneralCurveMath.Node axis = GeneralCurveMath.Frame(frames, GeneralCurveMath.AtLengthFraction(frames, .5), point, tangent);
@@ -1034,12 +1034,12 @@ namespace StructMatch.Revit2024
                 boundaries.Add(outline);
             }
             int orientation;
-            double areaAtOrigin;
-            object[] section = SectionOutline.RecognizeRounded(boundaries, out orientation, out areaAtOrigin, out reason);
+            double roundedArea;
+            object[] section = SectionOutline.RecognizeRounded(boundaries, out orientation, out roundedArea, out reason);
             if (section == null) return null;
             // The rounded outline's area must match the face area within 0.1%, or within 1e-9 m²
             // when that is larger.
-            if (Math.Abs(face.Area * FeetToMetres * FeetToMetres - areaAtOrigin) > Math.Max(1e-9, areaAtOrigin * .001))
+            if (Math.Abs(face.Area * FeetToMetres * FeetToMetres - roundedArea) > Math.Max(1e-9, roundedArea * .001))
             { reason = "rounded boundary area disagrees with face area"; return null; }
             major = orientation == 0 ? x : y;
             if ((string)section[0] == "T" || (string)section[0] == "C" || (string)section[0] == "L")

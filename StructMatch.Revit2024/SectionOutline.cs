@@ -24,14 +24,14 @@ namespace StructMatch.Revit2024 {
         /// The signature of the outlined section, or null with the reason. Straight edges must run
         /// along the local axes, and an arc only rounds the corner of two perpendicular straight
         /// edges, read as the corner where they meet. orientation is 0 when the major direction runs
-        /// along x, 1 along y; areaAtOrigin is the enclosed area with arcs and holes.
+        /// along x, 1 along y; roundedArea is the enclosed area with arcs and holes.
         /// </summary>
         public static object[] RecognizeRounded(List<List<BoundaryEdge>> boundaries, out int orientation,
-            out double areaAtOrigin, out string reason) {
+            out double roundedArea, out string reason) {
             orientation = 0;
             List<double> areas = boundaries.Select(loop => Math.Abs(SignedArea(loop))).ToList();
             int outer = areas.IndexOf(areas.Max());
-            areaAtOrigin = 2.0 * areas[outer] - areas.Sum();
+            roundedArea = 2.0 * areas[outer] - areas.Sum();
             List<List<double[]>> polygons = new List<List<double[]>>();
             foreach (List<BoundaryEdge> loop in boundaries) {
                 List<double[]> polygon = Corners(loop, out reason);
